@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Configuration.Install;
 using System.Globalization;
 using System.Linq;
@@ -34,9 +35,9 @@ namespace EvneLia
 		/// Jobs.xml lives in this folder, and one log file per job, named by job id, lives in the
 		/// Logs subfolder below it.
 		/// </summary>
-		public static readonly string JobsDir = "D:\\folders\\{6F8B59FA-07A0-46D2-B10C-034EA1B39AB0}\\External Drive Access";
-		public static readonly string LogsDir = "D:\\folders\\{6F8B59FA-07A0-46D2-B10C-034EA1B39AB0}\\External Drive Access\\Logs";
-		public static readonly string SharesDirPath = "D:\\shares";
+		public static readonly string JobsDir = ConfigurationManager.AppSettings["JobsDir"] ?? "D:\\folders\\{6F8B59FA-07A0-46D2-B10C-034EA1B39AB0}\\External Drive Access";
+		public static readonly string LogsDir = ConfigurationManager.AppSettings["LogsDir"] ?? "D:\\folders\\{6F8B59FA-07A0-46D2-B10C-034EA1B39AB0}\\External Drive Access\\Logs";
+		public static readonly string SharesDirPath = ConfigurationManager.AppSettings["SharesDirPath"] ?? "D:\\shares";
         public static readonly string UsersDirName = ExternalDriveHandler.Properties.Resources.users;
 
         /// <summary>
@@ -210,7 +211,7 @@ namespace EvneLia
                     {
                         try
                         {
-                            String filename = LogsDir + "\\" + job.JobId + ".xml";
+                            String filename = Path.Combine(LogsDir, job.JobId + ".xml");
                             if (File.Exists(filename))
                             {
                                 File.Delete(filename);
@@ -224,7 +225,7 @@ namespace EvneLia
                     // remove from jobs list
                     jobs.RemoveAll((j) => (j.Status != JobStatus.InProgress && j.Status != JobStatus.Stopping && j.Status != JobStatus.NotStarted));
                     // update jobs.xml
-                    String filenameJobs = JobsDir + "\\jobs.xml";
+                    String filenameJobs = Path.Combine(JobsDir, "jobs.xml");
                     if (File.Exists(filenameJobs))
                     {
                         // metadata for these jobs is persisted.
@@ -259,7 +260,7 @@ namespace EvneLia
 
             try
             {
-                String filename = JobsDir + "\\jobs.xml";
+                String filename = Path.Combine(JobsDir, "jobs.xml");
                 if (File.Exists(filename))
                 {
                     // metadata for this job is persisted.
@@ -277,7 +278,7 @@ namespace EvneLia
                     }
                 }
                 // delete the log file
-                String deleteFile = LogsDir + "\\"+ job.JobId + ".xml";
+                String deleteFile = Path.Combine(LogsDir, job.JobId + ".xml");
                 if (File.Exists(deleteFile))
                 {
                     File.Delete(deleteFile);
@@ -348,7 +349,7 @@ namespace EvneLia
 					Directory.CreateDirectory(LogsDir);
 				}
 				// read up jobs, if any, from jobs.xml and add to jobs
-				String filename = JobsDir + "\\jobs.xml";
+				String filename = Path.Combine(JobsDir, "jobs.xml");
 				if (!Directory.Exists(JobsDir))
 				{
 					Directory.CreateDirectory(JobsDir);

@@ -132,7 +132,7 @@ namespace EvneLia
                 dir = dir + @"\";
             }
             string dirName = dir;
-            int lastslash = dir.LastIndexOf(@"\");
+            int lastslash = dir.LastIndexOf(Path.DirectorySeparatorChar);
             dirName = dir.Substring(lastslash + 1, dir.Length - lastslash - 1);
             string destDir = dir.Substring(0, lastslash);
             if (destDir.EndsWith(":"))
@@ -214,7 +214,7 @@ namespace EvneLia
                 targetDir = targetDir + @"\";
             }
             string dirName = targetDir;
-            int lastslash = targetDir.LastIndexOf(@"\");
+            int lastslash = targetDir.LastIndexOf(Path.DirectorySeparatorChar);
             dirName = targetDir.Substring(lastslash + 1, targetDir.Length - lastslash - 1);
             string destDir = targetDir.Substring(0, lastslash);
             if (destDir.EndsWith(":"))
@@ -227,7 +227,7 @@ namespace EvneLia
                 {
                     if (Directory.GetFiles(targetDir).Length == 0 && Directory.GetDirectories(targetDir).Length == 0)
                     {
-                        if (!destDir.Equals(ExtStorageAccess.SharesDirPath, StringComparison.InvariantCultureIgnoreCase) && !destDir.Equals(ExtStorageAccess.SharesDirPath + "\\" + ExtStorageAccess.UsersDirName, StringComparison.InvariantCultureIgnoreCase))
+                        if (!destDir.Equals(ExtStorageAccess.SharesDirPath, StringComparison.InvariantCultureIgnoreCase) && !destDir.Equals(Path.Combine(ExtStorageAccess.SharesDirPath, ExtStorageAccess.UsersDirName), StringComparison.InvariantCultureIgnoreCase))
                         {
                             if (log != null)
                             {
@@ -676,7 +676,7 @@ namespace EvneLia
         {
             string name = Path.GetRandomFileName();
             string path = Path.GetDirectoryName(originalFile);
-            string file = path + "\\" + name;
+            string file = Path.Combine(path, name);
             return file;
         }
 

@@ -62,7 +62,7 @@ namespace EvneLia
         }
 
         private readonly DirectoryInfo sharesDirInfo =
-           new DirectoryInfo(ExtStorageAccess.SharesDirPath + @"\");
+           new DirectoryInfo(ExtStorageAccess.SharesDirPath + Path.DirectorySeparatorChar);
 
         public XElement ListFolderData(string user, string path)
         {
@@ -84,8 +84,8 @@ namespace EvneLia
                 }
 
                 dirInfo = new DirectoryInfo(sharesDirInfo.FullName + path);
-                string sharesRoot = sharesDirInfo.FullName.TrimEnd('\\') + "\\";
-                if (!(dirInfo.FullName.TrimEnd('\\') + "\\").StartsWith(sharesRoot, StringComparison.OrdinalIgnoreCase))
+                string sharesRoot = sharesDirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                if (!(dirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(sharesRoot, StringComparison.OrdinalIgnoreCase))
                 {
                     return new XElement(strError);
                 }
@@ -188,7 +188,7 @@ namespace EvneLia
         /// <returns></returns>
         public XElement GetUsersShares(string user)
         {
-            DirectoryInfo usersShare = new DirectoryInfo(ExtStorageAccess.SharesDirPath + @"\" + ExtStorageAccess.UsersDirName);
+            DirectoryInfo usersShare = new DirectoryInfo(Path.Combine(ExtStorageAccess.SharesDirPath, ExtStorageAccess.UsersDirName));
             XElement folderNode = GetFolderElement(usersShare, true);
             WHSSharePermissions permType;
             foreach (DirectoryInfo childDir in usersShare.GetDirectories())
@@ -211,16 +211,18 @@ namespace EvneLia
             string shareName = "";
             if (sharePath.StartsWith(ExtStorageAccess.SharesDirPath))
             {
-                string[] pathArray = sharePath.Split(@"\".ToCharArray());
-                if (pathArray.Length > 2)
+                string[] pathArray = sharePath.Split(Path.DirectorySeparatorChar);
+                // the share is the first folder below SharesDirPath, or the second below its users folder
+                int shareIndex = ExtStorageAccess.SharesDirPath.TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar).Length;
+                if (pathArray.Length > shareIndex)
                 {
-                    if (pathArray[2].Equals(ExtStorageAccess.UsersDirName, StringComparison.InvariantCultureIgnoreCase) && pathArray.Length > 3)
+                    if (pathArray[shareIndex].Equals(ExtStorageAccess.UsersDirName, StringComparison.InvariantCultureIgnoreCase) && pathArray.Length > shareIndex + 1)
                     {
-                        shareName = pathArray[3];
+                        shareName = pathArray[shareIndex + 1];
                     }
                     else
                     {
-                        shareName = pathArray[2];
+                        shareName = pathArray[shareIndex];
                     }
                 }
             }
@@ -315,7 +317,7 @@ namespace EvneLia
                             if (!string.IsNullOrEmpty(logicalDiskClassObj[strName].ToString()))
                             {
                                 XElement xmlNode = new XElement(strDevice,
-                                                                new XAttribute(strName, logicalDiskClassObj[strName].ToString() + "\\"),
+                                                                new XAttribute(strName, logicalDiskClassObj[strName].ToString() + Path.DirectorySeparatorChar),
                                                                 new XAttribute(strTotalSpace, logicalDiskClassObj[strSize].ToString()),
                                                                 new XAttribute(strModel, drive[strModel].ToString()));
                                 volInfo = this.ReturnDriveInfo(logicalDiskClassObj[strName].ToString());

@@ -508,7 +508,7 @@ namespace EvneLia
         public JobLog(string id)
         {
             // Path to the log file for specified source id
-            this.logFileName = ExtStorageAccess.LogsDir +"\\" + id + ".xml";
+            this.logFileName = Path.Combine(ExtStorageAccess.LogsDir, id + ".xml");
 
             // Initialize the log messages
             this.logMessages = new List<LogMessage>();

@@ -13,7 +13,7 @@ namespace EvneLia
         /// <summary>
         /// File name for External drive Handler preferences file.
         /// </summary>
-        public static readonly string fileName = @"\preferences.xml";
+        public static readonly string fileName = Path.DirectorySeparatorChar + "preferences.xml";
 
         /// <summary>
         /// Object lock for the preferences.
@@ -78,7 +78,7 @@ namespace EvneLia
         /// </summary>
         public void Load()
         {
-            // fileName begins with a backslash, so it is appended directly to JobsDir. If the file
+            // fileName begins with the path separator, so it is appended directly to JobsDir. If the file
             // is missing, overwriteFile keeps its current value.
             if (File.Exists(ExtStorageAccess.JobsDir + fileName))
             {

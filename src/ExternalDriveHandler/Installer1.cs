@@ -99,12 +99,9 @@ namespace ExternalDriveHandler
             get
             {
                 // get current calling assembly path and find web app path
-                string asmPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-                string filePrefix = "file:\\";
-                if (asmPath.StartsWith(filePrefix))
-                    asmPath = asmPath.Substring(filePrefix.Length);
+                string asmPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 // The web application root is taken to be the parent of the assembly's folder.
-                return System.IO.Path.Combine(asmPath, @"..\");
+                return System.IO.Path.Combine(asmPath, "..");
             }
         }
 
