@@ -151,10 +151,10 @@ namespace ExternalDriveHandler.Tests
 
             jobs = ServerFixture.Request("alice", "deleteAllJobs=1");
             Assert.Equal(running, (string)jobs.Elements("Job").Single().Attribute("Id"));
-            Assert.DoesNotContain(XElement.Load(ServerFixture.JobsFile).Elements("Job"), job => (string)job.Attribute("id") != running);
             Assert.False(File.Exists(Path.Combine(ServerFixture.Root, "jobs", "Logs", other + ".xml")));
             ServerFixture.Request("alice", "stopJob=" + running);
             ServerFixture.WaitForJob(running);
+            Assert.Equal(running, (string)XElement.Load(ServerFixture.JobsFile).Elements("Job").Single().Attribute("id"));
         }
 
         [Fact]
@@ -236,6 +236,7 @@ namespace ExternalDriveHandler.Tests
             File.WriteAllText(ServerFixture.JobsFile, "not xml");
             string eventLogDir = Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length);
             string id = ServerFixture.StartJob(JobAction.Create, "", destination, destination + "/new");
+            ServerFixture.WaitForJob(id);
             Func<bool> logged = () => Directory.Exists(eventLogDir) && Directory.GetFiles(eventLogDir, "*.log", SearchOption.AllDirectories).Any(file => File.ReadAllText(file).Contains("Exception while saving job " + id));
             for (int i = 0; i < 100 && !logged(); i++)
             {

@@ -87,34 +87,23 @@ namespace ExternalDriveHandler.Tests
         }
 
         /// <summary>
-        /// Waits, for a minute at most, until the job has ended and saved its end in jobs.xml, and
-        /// returns its status.
+        /// Waits, for a minute at most, until the job has ended, then for its thread to save it, and
+        /// returns its status. Only then may a test read jobs.xml: Mono refuses a write to a file
+        /// that is open for reading.
         /// </summary>
         public static JobStatus WaitForJob(string id)
         {
-            for (int i = 0; i < 600 && !IsSavedAsEnded(id); i++)
+            for (int i = 0; i < 600 && IsRunning(GetStatus(id)); i++)
             {
                 Thread.Sleep(100);
             }
+            Thread.Sleep(500);
             return GetStatus(id);
         }
 
-        private static bool IsSavedAsEnded(string id)
+        private static bool IsRunning(JobStatus status)
         {
-            JobStatus status = GetStatus(id);
-            if (status == JobStatus.NotStarted || status == JobStatus.InProgress || status == JobStatus.Stopping)
-            {
-                return false;
-            }
-            try
-            {
-                return XElement.Load(JobsFile).Elements("Job").Any(job => (string)job.Attribute("id") == id && (string)job.Attribute("status") == status.ToString());
-            }
-            catch (Exception)
-            {
-                // jobs.xml is being written
-                return false;
-            }
+            return status == JobStatus.NotStarted || status == JobStatus.InProgress || status == JobStatus.Stopping;
         }
 
         public static XElement GetLogs(string id, int pageNum)
