@@ -16,7 +16,7 @@ namespace ExternalDriveHandler.Tests
     /// </summary>
     public class ServerFixture
     {
-        public const string Root = "/tmp/EasyUSBTransferTests";
+        public const string Root = "/tmp/ExternalDriveHandlerTests";
         public static readonly string Shares = Path.Combine(Root, "shares");
         public static readonly string Usb = Path.Combine(Root, "usb", "disk1");
         public static readonly string JobsFile = Path.Combine(Root, "jobs", "jobs.xml");
