@@ -1,10 +1,9 @@
 // Stand-in for the home server's SDK (Microsoft.HomeServer.SDK.Interop.v1), a host that can't be
 // had here: the shares and each user's permission on them are read from the home server data file
-// (HomeServerData), and notifications are kept and written to standard output.
+// (HomeServerData), and notifications are written to standard output.
 namespace Microsoft.HomeServer.SDK.Interop.v1
 {
     using System;
-    using System.Collections.Generic;
     using System.Linq;
     using System.Xml.Linq;
     using Stubs;
@@ -56,11 +55,6 @@ namespace Microsoft.HomeServer.SDK.Interop.v1
         const string strPermission = "permission";
         const string strPermissionPrefix = "WHSSharePermissions_";
 
-        /// <summary>
-        /// The notifications shown and not yet removed, by id, for the whole process.
-        /// </summary>
-        private static readonly Dictionary<string, string> notifications = new Dictionary<string, string>();
-
         private string applicationName;
 
         public void Init(string applicationName)
@@ -84,19 +78,11 @@ namespace Microsoft.HomeServer.SDK.Interop.v1
 
         public void AddNotification(string uniqueId, WHS_Notification_Severity severity, string header, string description, string helpFile, string helpSection, string helpLinkText)
         {
-            lock (notifications)
-            {
-                notifications[uniqueId] = description;
-            }
             Console.WriteLine("{0}: notification {1} ({2}) shown: {3}: {4}", this.applicationName, uniqueId, severity, header, description);
         }
 
         public void RemoveNotification(string uniqueId)
         {
-            lock (notifications)
-            {
-                notifications.Remove(uniqueId);
-            }
             Console.WriteLine("{0}: notification {1} removed", this.applicationName, uniqueId);
         }
 
