@@ -15,12 +15,12 @@ namespace ExternalDriveHandler
         }
 
         /// <summary>
-        /// Falls back to an empty string when the browser sends an empty language list, so the
-        /// hidden field is never left unset.
+        /// Falls back to an empty string when the browser sends no or an empty language list, so
+        /// the hidden field is never left unset.
         /// </summary>
         private static string GetSwfLang(HttpRequest request)
         {
-            if (request.UserLanguages.Length > 0)
+            if (request.UserLanguages != null && request.UserLanguages.Length > 0)
             {
                 return request.UserLanguages[0];
             }
