@@ -221,6 +221,28 @@ namespace ExternalDriveHandler.Tests
         }
 
         [Fact]
+        public void FlushingALogKeepsEveryEntryAndItsId()
+        {
+            // errors alone, with a page read between them
+            JobLog errors = new JobLog("errors-only");
+            errors.AddErrorMessage("first");
+            errors.GetLogs(1);
+            errors.AddErrorMessage("second");
+            Assert.Equal(new[] { 1, 2 }, errors.GetLogs(1).Elements("Error").Select(error => (int)error.Attribute("Id")));
+
+            // a log file that can't be read while the flush runs, but can be written
+            JobLog locked = new JobLog("locked");
+            locked.AddMessage("first");
+            locked.SaveLogsToFile();
+            locked.AddMessage("second");
+            using (new FileStream(Path.Combine(ExtStorageAccess.LogsDir, "locked.xml"), FileMode.Open, FileAccess.Read, FileShare.Write))
+            {
+                locked.SaveLogsToFile();
+            }
+            Assert.Equal(new[] { "first", "second" }, Messages(locked.GetLogs(1)));
+        }
+
+        [Fact]
         public void ApplicationStartMarksUnfinishedSavedJobsAsError()
         {
             Assert.Equal(new[] { "saved-done", "saved-running" }, server.ReloadedJobs.Elements("Job").Select(job => (string)job.Attribute("Id")));

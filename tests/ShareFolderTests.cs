@@ -34,8 +34,9 @@ namespace ExternalDriveHandler.Tests
         }
 
         [Fact]
-        public void PathOutsideTheSharesRootAnswersError()
+        public void PathOutsideTheSharesRootOrInAShareTheUserMayNotSeeAnswersError()
         {
+            Assert.Equal("error", ServerFixture.Request("alice", "path=Users/bob/").Name.LocalName);
             Assert.Equal("error", ServerFixture.Request("alice", "path=../").Name.LocalName);
             Assert.Equal("error", ServerFixture.Request("alice", "path=../sharesX/").Name.LocalName);
             Assert.Equal("error", ServerFixture.Request("alice", "path=Missing/").Name.LocalName);
@@ -56,6 +57,19 @@ namespace ExternalDriveHandler.Tests
 
             XElement folder = ServerFixture.Request("alice", "path=" + (string)disk.Attribute("Name") + "&shares=1");
             Assert.Contains(folder.Elements("Item"), item => (string)item.Attribute("name") == "usb.txt");
+
+            // a drive that the query can't read (here one without a model) makes the list an error
+            string dataFile = Path.Combine(ServerFixture.Root, "homeserver.xml");
+            string data = File.ReadAllText(dataFile);
+            File.WriteAllText(dataFile, data.Replace(" model='Portable Drive'", ""));
+            try
+            {
+                Assert.Equal("error", ServerFixture.Request("alice", "path=x&usbslist=1").Name.LocalName);
+            }
+            finally
+            {
+                File.WriteAllText(dataFile, data);
+            }
         }
     }
 }

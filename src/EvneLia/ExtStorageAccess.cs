@@ -45,6 +45,7 @@ namespace EvneLia
         /// threads, so creating a second instance would double them.
         /// </summary>
         private static ExtStorageAccess extStorageAccess = null;
+        private static readonly object instanceLock = new object();
 
 
         /// <summary>
@@ -56,6 +57,12 @@ namespace EvneLia
         List<ExtStorageAccessJob> runningJobs;
         int jobsCount = 0;
 		bool jobsLoaded = false;
+
+        /// <summary>
+        /// Request threads and the monitor thread change the jobs, queued and running lists under
+        /// this lock.
+        /// </summary>
+        private readonly object jobsLock = new object();
 
         private ExtStorageAccess ()
 		{
@@ -71,25 +78,34 @@ namespace EvneLia
 		}
 
         /// <summary>
-        /// The null check is not synchronized, so two first callers at once could each build an
-        /// instance with its own threads.
+        /// The null check is made under a lock, so two first callers at once share one instance.
         /// </summary>
         public static ExtStorageAccess GetInstance()
         {
-            if (extStorageAccess == null)
+            lock (instanceLock)
             {
-                extStorageAccess = new ExtStorageAccess();
+                if (extStorageAccess == null)
+                {
+                    extStorageAccess = new ExtStorageAccess();
+                }
+                return extStorageAccess;
             }
-            return extStorageAccess;
         }
 
         public XElement GetAllJobsXML(String clientLocale)
         {
-            // Dates fall back to the server thread's UI culture when the client sends no locale.
+            // Dates fall back to the server thread's UI culture when the client sends no locale, or
+            // one that is unknown.
             CultureInfo locale = Thread.CurrentThread.CurrentUICulture;
             if (!String.IsNullOrEmpty(clientLocale))
             {
-                locale = new CultureInfo(clientLocale);
+                try
+                {
+                    locale = new CultureInfo(clientLocale);
+                }
+                catch (CultureNotFoundException)
+                {
+                }
             }
 
             XElement rootNode = new XElement(strExtStorageAccess);
@@ -124,19 +140,22 @@ namespace EvneLia
         {
             ExtStorageAccessJob newJob = new ExtStorageAccessJob(xmlJob);
             newJob.User = user;
-            jobs.Insert(0, newJob);
-            // A new job starts at once only if nothing waits in the queue and fewer than three
-            // run, so it cannot overtake jobs queued before it.
-            if (queuedJobs.Count == 0 && runningJobs.Count < maxJobs)
+            lock (jobsLock)
             {
-                newJob.Start();
-                runningJobs.Add(newJob);
-            }
-            else
-            {
-                newJob.AddLogMessage("jobQueued");
-                newJob.SaveJob();
-                queuedJobs.Enqueue(newJob);
+                jobs.Insert(0, newJob);
+                // A new job starts at once only if nothing waits in the queue and fewer than three
+                // run, so it cannot overtake jobs queued before it.
+                if (queuedJobs.Count == 0 && runningJobs.Count < maxJobs)
+                {
+                    newJob.Start();
+                    runningJobs.Add(newJob);
+                }
+                else
+                {
+                    newJob.AddLogMessage("jobQueued");
+                    newJob.SaveJob();
+                    queuedJobs.Enqueue(newJob);
+                }
             }
         }
 
@@ -170,27 +189,30 @@ namespace EvneLia
         {
             while (true)
             {
-                // After RemoveAt the next job moves into slot i and is skipped this pass; it gets
-                // removed on a later pass ten seconds on.
-                for (int i = 0; i < runningJobs.Count; ++i)
+                lock (jobsLock)
                 {
-                    // Once the jobs are finished, remove from running jobs
-                    if (runningJobs[i].Completed == true ||
-                        (runningJobs[i].Status != JobStatus.InProgress && 
-                         runningJobs[i].Status != JobStatus.Stopping))
+                    // After RemoveAt the next job moves into slot i and is skipped this pass; it gets
+                    // removed on a later pass ten seconds on.
+                    for (int i = 0; i < runningJobs.Count; ++i)
                     {
-                        runningJobs.RemoveAt(i);
+                        // Once the jobs are finished, remove from running jobs
+                        if (runningJobs[i].Completed == true ||
+                            (runningJobs[i].Status != JobStatus.InProgress && 
+                             runningJobs[i].Status != JobStatus.Stopping))
+                        {
+                            runningJobs.RemoveAt(i);
+                        }
                     }
-                }
 
-                // If there are any new jobs queued, start them
-                while (queuedJobs.Count > 0 && runningJobs.Count < maxJobs)
-                {
-                    ExtStorageAccessJob job = queuedJobs.Dequeue();
-                    if (job.Status == JobStatus.NotStarted)
+                    // If there are any new jobs queued, start them
+                    while (queuedJobs.Count > 0 && runningJobs.Count < maxJobs)
                     {
-                        job.Start();
-                        runningJobs.Add(job);
+                        ExtStorageAccessJob job = queuedJobs.Dequeue();
+                        if (job.Status == JobStatus.NotStarted)
+                        {
+                            job.Start();
+                            runningJobs.Add(job);
+                        }
                     }
                 }
                 Thread.Sleep(10000);

@@ -321,14 +321,21 @@ namespace EvneLia
 
         /// <summary>
         /// A page of the job's log, with its status, action and counts, each entry's date in the
-        /// client's culture, or the server thread's UI culture when the client sends none.
+        /// client's culture, or the server thread's UI culture when the client sends none or an
+        /// unknown one.
         /// </summary>
         public XElement GetLogsXML(string clientLocale, int pageNum)
         {
             CultureInfo locale = Thread.CurrentThread.CurrentUICulture;
             if (!String.IsNullOrEmpty(clientLocale))
             {
-                locale = new CultureInfo(clientLocale);
+                try
+                {
+                    locale = new CultureInfo(clientLocale);
+                }
+                catch (CultureNotFoundException)
+                {
+                }
             }
 
             XElement logs = log.GetLogs(pageNum);

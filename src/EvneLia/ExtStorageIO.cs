@@ -125,7 +125,7 @@ namespace EvneLia
             {
                 return false;
             }
-            dir = dir.Trim(new char[] { '\\' });
+            dir = dir.TrimEnd(new char[] { '\\' });
             // in case of root, append a '\'
             if (dir.EndsWith(":"))
             {
@@ -208,7 +208,7 @@ namespace EvneLia
             {
                 return false;
             }
-            targetDir = targetDir.Trim(new char[] { '\\' });
+            targetDir = targetDir.TrimEnd(new char[] { '\\' });
             if (targetDir.EndsWith(":"))
             {
                 targetDir = targetDir + @"\";
@@ -242,7 +242,7 @@ namespace EvneLia
                     else
                     {
                         errorOccured = true;
-                        log.AddErrorMessage("delDirFailNotEmptyMsg", new string[] { dirName, destDir });
+                        if (log != null) { log.AddErrorMessage("delDirFailNotEmptyMsg", new string[] { dirName, destDir }); }
                         return false;
                     }
                 }
@@ -606,25 +606,25 @@ namespace EvneLia
                             {
                                 if (Directory.Exists(temPath[0] + @":\"))
                                 {
-                                    log.AddErrorMessage("fileCopyFailSrcAvailMsg", new string[] { fileName, dirName, destDir });
+                                    if (log != null) { log.AddErrorMessage("fileCopyFailSrcAvailMsg", new string[] { fileName, dirName, destDir }); }
                                     return false;
                                 }
                                 else
                                 {
-                                    log.AddErrorMessage("fileCopyFailSrcDriveAvailMsg", new string[] { fileName, dirName, destDir });
+                                    if (log != null) { log.AddErrorMessage("fileCopyFailSrcDriveAvailMsg", new string[] { fileName, dirName, destDir }); }
                                     throw;
                                 }
                             }
                         }
                         else if (string.Equals(fnfEx.FileName, destFilePath, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir });
+                            if (log != null) { log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir }); }
                             throw;
                         }
                     }
                     else
                     {
-                        log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir });
+                        if (log != null) { log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir }); }
                         throw;
                     }
                     return false;
@@ -896,14 +896,14 @@ namespace EvneLia
                     }
                     success = success && ((userPreferences != null && userPreferences.OverwriteFile) ||
                                             !File.Exists(Path.Combine(newDestDir, Path.GetFileName(fPath))));
-                    MoveFile(fPath, newDestDir);
+                    success = MoveFile(fPath, newDestDir) && success;
                 }
                 if (success)
                 {
                     if (!DeleteDir(sourceDir))
                     {
                         if (!isStop) { errorFiles++; }
-                        return success;
+                        return false;
                     }
                 }
                 if (!isStop)

@@ -89,10 +89,15 @@ namespace EvneLia
                 {
                     return new XElement(strError);
                 }
-                if (dirInfo.Exists && FileUtils.GetUserPermision(dirInfo.FullName, user) ==
-                            WHSSharePermissions.WHSSharePermissions_ReadOnly)
+                if (dirInfo.Exists)
                 {
-                    readOnly = true;
+                    // a share that the user has no permission on is not listed
+                    WHSSharePermissions permission = FileUtils.GetUserPermision(dirInfo.FullName, user);
+                    if (permission == WHSSharePermissions.WHSSharePermissions_None)
+                    {
+                        return new XElement(strError);
+                    }
+                    readOnly = permission == WHSSharePermissions.WHSSharePermissions_ReadOnly;
                 }
             }
             XElement folderNode;
@@ -335,10 +340,8 @@ namespace EvneLia
             }
             catch (Exception ex)
             {
-                if (context != null)
-                {
-                    context.Response.Write(ex.ToString());
-                }
+                EventLogger.LogException("Exception while listing the external drives", ex);
+                devicesNodes = new XElement(strError);
             }
             return devicesNodes;
         }

@@ -377,6 +377,10 @@ namespace EvneLia
         /// <returns>XML log elements for display</returns>
         public XElement GetLogs(int pageNum)
         {
+            // Before read the XML logs, Save the logs in memory to log file
+            // As to show the recent logs in the status page, and to count them below
+            this.SaveLogsToFile();
+
             // If logs are not initialized, load the count from file
             if (this.infoCount == 0)
                 this.LoadLogsCount();
@@ -397,10 +401,6 @@ namespace EvneLia
             // If current page number is greater than total pages, set the current page number to one
             if (pageNum > totalPages)
                 pageNum = 1;
-
-            // Before read the XML logs, Save the logs in memory to log file
-            // As to show the recent logs in the status page
-            this.SaveLogsToFile();
 
             // calculate the indexes need to be shown for the page to display
             int startIndex = (pageNum - 1) * pageSize;
@@ -519,59 +519,64 @@ namespace EvneLia
         /// </summary>
         public void SaveLogsToFile()
         {
-            // If no data to save, return immediately
-            if (this.logMessages.Count <= 0)
-                return;
-
-            try
+            // The lock is held from reading the pending messages to clearing them, so a message
+            // that another thread adds meanwhile waits and is saved by the next flush.
+            lock (xmlLock)
             {
-                // Load the File
-                XElement xml = this.ReadLogs();
-                for (int i = 0; i < this.logMessages.Count; i++)
+                // If no data to save, return immediately
+                if (this.logMessages.Count <= 0)
+                    return;
+
+                try
                 {
-                    // Create the Xml Element
-                    LogMessage logMessage = this.logMessages[i];
-                    // The element name is the log type (Error or Info), which is what the XPath
-                    // queries above select on.
-                    XElement logXml = new XElement(logMessage.LogType, new XAttribute(JobLog.StrId, logMessage.Id), 
-                                                       new XAttribute(JobLog.StrMsg,logMessage.Message),
-                                                        new XAttribute(JobLog.StrDateTime, logMessage.LogTime));
-                    
-                    // Add the args
-                    for (int j=0; j < logMessage.Args.Length; j++)
+                    // Load the File
+                    XElement xml = this.ReadLogs();
+                    for (int i = 0; i < this.logMessages.Count; i++)
                     {
-                        // Arguments become child elements arg0, arg1 and so on, in the same order
-                        // as the message placeholders.
-                        XElement argXml = new XElement(JobLog.StrArg + j);
-                        argXml.Value = logMessage.Args[j];
-                        logXml.Add(argXml);
+                        // Create the Xml Element
+                        LogMessage logMessage = this.logMessages[i];
+                        // The element name is the log type (Error or Info), which is what the XPath
+                        // queries above select on.
+                        XElement logXml = new XElement(logMessage.LogType, new XAttribute(JobLog.StrId, logMessage.Id), 
+                                                           new XAttribute(JobLog.StrMsg,logMessage.Message),
+                                                            new XAttribute(JobLog.StrDateTime, logMessage.LogTime));
+                    
+                        // Add the args
+                        for (int j=0; j < logMessage.Args.Length; j++)
+                        {
+                            // Arguments become child elements arg0, arg1 and so on, in the same order
+                            // as the message placeholders.
+                            XElement argXml = new XElement(JobLog.StrArg + j);
+                            argXml.Value = logMessage.Args[j];
+                            logXml.Add(argXml);
+                        }
+                        // update a log element
+                        lock (xmlLock)
+                        {
+                            xml.Add(logXml);
+                        }
                     }
-                    // update a log element
+
                     lock (xmlLock)
                     {
-                        xml.Add(logXml);
+                        // Save it...
+                        try
+                        {
+                            xml.Save(this.logFileName);
+                            // Pending messages are cleared only after a successful save, so a failed
+                            // save keeps them to be retried on the next flush.
+                            this.logMessages.Clear();
+                        }
+                        catch (System.Exception ex)
+                        {
+                            EventLogger.LogException("Exception while saving log file", ex);
+                        }
                     }
                 }
-
-                lock (xmlLock)
+                catch (System.Exception ex)
                 {
-                    // Save it...
-                    try
-                    {
-                        xml.Save(this.logFileName);
-                        // Pending messages are cleared only after a successful save, so a failed
-                        // save keeps them to be retried on the next flush.
-                        this.logMessages.Clear();
-                    }
-                    catch (System.Exception ex)
-                    {
-                        EventLogger.LogException("Exception while saving log file", ex);
-                    }
+                    EventLogger.LogException("Exception while saving log file", ex);
                 }
-            }
-            catch (System.Exception ex)
-            {
-                EventLogger.LogException("Exception while saving log file", ex);
             }
         }
 
@@ -584,8 +589,11 @@ namespace EvneLia
         {
             // Info Ids come from the running info count, so the counts must be loaded or correct
             // before new messages are added, or Ids will repeat.
-            this.infoCount++;
-            this.logMessages.Add(new LogMessage(this.infoCount, message, args, JobLog.StrInfo));
+            lock (xmlLock)
+            {
+                this.infoCount++;
+                this.logMessages.Add(new LogMessage(this.infoCount, message, args, JobLog.StrInfo));
+            }
             // The file is written once more than 20 messages are pending, which means at the 21st
             // message.
             if (this.logMessages.Count > JobLog.LogIoLimit)
@@ -599,14 +607,17 @@ namespace EvneLia
         /// <param name="args">Message arguments</param>
         public void AddErrorMessage(string message, params string[] args)
         {
-            this.errorsCount++;
-            this.logMessages.Add(new LogMessage(this.errorsCount, message, args, JobLog.StrError));
+            lock (xmlLock)
+            {
+                this.errorsCount++;
+                this.logMessages.Add(new LogMessage(this.errorsCount, message, args, JobLog.StrError));
+            }
             if (this.logMessages.Count > JobLog.LogIoLimit)
                 this.SaveLogsToFile();
         }
 
         /// <summary>
-        /// This function reads the existing logs in the log file, on error it will return a fresh logs element.
+        /// This function reads the existing logs in the log file; if the file is not XML, it will return a fresh logs element.
         /// </summary>
         /// <returns></returns>
         private XElement ReadLogs()
@@ -628,13 +639,14 @@ namespace EvneLia
                     logs = new XElement(JobLog.StrLogs);
                 }
             }
-            catch
+            catch (XmlException)
             {
                 // to get a new log xml
                 logs = new XElement(JobLog.StrLogs);
             }
-            // If the existing file cannot be read, a fresh root is returned, and the next save
-            // replaces the file's earlier contents.
+            // If the existing file is not XML, a fresh root is returned, and the next save replaces
+            // the file's earlier contents. Any other error, such as a file that is locked, reaches
+            // SaveLogsToFile, which keeps the pending messages for the next flush.
             return logs;
         }
     }

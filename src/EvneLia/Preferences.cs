@@ -122,48 +122,52 @@ namespace EvneLia
         /// </summary>
         public void Save()
         {
-            if (!Directory.Exists(ExtStorageAccess.JobsDir))
+            // The file is read, changed and written under prefLock, so two users saving at once
+            // both keep their change.
+            lock (prefLock)
             {
-                Directory.CreateDirectory(ExtStorageAccess.JobsDir);
-            }
-
-            XElement prefXml = null;
-            // Loading and editing happen outside prefLock; only the final write is serialized.
-            if (File.Exists(ExtStorageAccess.JobsDir + fileName))
-            {
-                // if file exits then load and modify the local preferences
-                prefXml = XElement.Load(ExtStorageAccess.JobsDir + fileName);
-
-                // read the preferences for the current users.
-                var userPrefXMLElems = from node in prefXml.Elements(Preferences.strUser)
-                             where node.Attribute(Preferences.strNameAttr).Value == this.user
-                             select node;
-
-                if (userPrefXMLElems.Count() > 0)
+                if (!Directory.Exists(ExtStorageAccess.JobsDir))
                 {
-                    // modify the existing one
-                    XElement userPrefXMLElem = userPrefXMLElems.First();
-                    // bool.ToString writes "True" or "False", which Load reads back with
-                    // Convert.ToBoolean.
-                    userPrefXMLElem.SetAttributeValue(Preferences.strOverwriteAttr, this.overwriteFile.ToString());
+                    Directory.CreateDirectory(ExtStorageAccess.JobsDir);
+                }
+
+                XElement prefXml = null;
+                if (File.Exists(ExtStorageAccess.JobsDir + fileName))
+                {
+                    // if file exits then load and modify the local preferences
+                    prefXml = XElement.Load(ExtStorageAccess.JobsDir + fileName);
+
+                    // read the preferences for the current users.
+                    var userPrefXMLElems = from node in prefXml.Elements(Preferences.strUser)
+                                 where node.Attribute(Preferences.strNameAttr).Value == this.user
+                                 select node;
+
+                    if (userPrefXMLElems.Count() > 0)
+                    {
+                        // modify the existing one
+                        XElement userPrefXMLElem = userPrefXMLElems.First();
+                        // bool.ToString writes "True" or "False", which Load reads back with
+                        // Convert.ToBoolean.
+                        userPrefXMLElem.SetAttributeValue(Preferences.strOverwriteAttr, this.overwriteFile.ToString());
+                    }
+                    else
+                    {
+                        // add new element for the user
+                        XElement userPrefXMLElem = new XElement(Preferences.strUser, new XAttribute(Preferences.strNameAttr, this.user),
+                                                                                new XAttribute(Preferences.strOverwriteAttr, this.overwriteFile.ToString()));
+                        prefXml.Add(userPrefXMLElem);
+                    }
                 }
                 else
                 {
-                    // add new element for the user
-                    XElement userPrefXMLElem = new XElement(Preferences.strUser, new XAttribute(Preferences.strNameAttr, this.user),
-                                                                            new XAttribute(Preferences.strOverwriteAttr, this.overwriteFile.ToString()));
-                    prefXml.Add(userPrefXMLElem);
+                    // No file, just construct the preferences for the user
+                    prefXml = new XElement(Preferences.strPreferences, new XElement(Preferences.strUser, new XAttribute(Preferences.strNameAttr, this.user),
+                                                                                new XAttribute(Preferences.strOverwriteAttr, this.overwriteFile.ToString())));
                 }
-            }
-            else
-            {
-                // No file, just construct the preferences for the user
-                prefXml = new XElement(Preferences.strPreferences, new XElement(Preferences.strUser, new XAttribute(Preferences.strNameAttr, this.user),
-                                                                            new XAttribute(Preferences.strOverwriteAttr, this.overwriteFile.ToString())));
-            }
 
-            // save the preferences
-            Preferences.SavePrefFile(prefXml);
+                // save the preferences
+                Preferences.SavePrefFile(prefXml);
+            }
         }
 
         /// <summary>
