@@ -287,17 +287,17 @@ namespace EvneLia
             {
                 return false;
             }
-            bool flag = false;
+            bool deleted = false;
             if (Directory.Exists(targetDir))
             {
                 // delete all files in this directory
-                foreach (string str in Directory.GetFiles(targetDir))
+                foreach (string filePath in Directory.GetFiles(targetDir))
                 {
                     if (isStop)
                     {
                         return false;
                     }
-                    if (this.DeleteFile(str))
+                    if (this.DeleteFile(filePath))
                     {
                         completedFiles++;
                     }
@@ -310,17 +310,17 @@ namespace EvneLia
                     }
                 }
                 // delete all dirs in this directory
-                foreach (string str2 in Directory.GetDirectories(targetDir))
+                foreach (string subDir in Directory.GetDirectories(targetDir))
                 {
                     if (isStop)
                     {
                         return false;
                     }
-                    this.DeleteDirWithContents(str2);
+                    this.DeleteDirWithContents(subDir);
                 }
             }
-            flag = this.DeleteDir(targetDir);
-            if (flag)
+            deleted = this.DeleteDir(targetDir);
+            if (deleted)
             {
                 completedFiles++;
             }
@@ -331,7 +331,7 @@ namespace EvneLia
                     errorFiles++;
                 }
             }
-            return flag;
+            return deleted;
         }
         /// <summary>
         ///  func to save file counts onc in while
@@ -601,10 +601,10 @@ namespace EvneLia
                     {
                         if (string.Equals(fnfEx.FileName, filePath, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            string[] temPath = filePath.Split(":".ToCharArray());
-                            if (temPath.Length > 0)
+                            string[] pathParts = filePath.Split(":".ToCharArray());
+                            if (pathParts.Length > 0)
                             {
-                                if (Directory.Exists(temPath[0] + @":\"))
+                                if (Directory.Exists(pathParts[0] + @":\"))
                                 {
                                     if (log != null) { log.AddErrorMessage("fileCopyFailSrcAvailMsg", new string[] { fileName, dirName, destDir }); }
                                     return false;
@@ -927,9 +927,9 @@ namespace EvneLia
         /// <param name="dir"></param>
         public void CreateDir(string dir)
         {
-            bool l_DestDirExists = Directory.Exists(dir);
-            bool l_createDir = this.CheckDir(dir, true);
-            if (l_DestDirExists)
+            bool destDirExists = Directory.Exists(dir);
+            bool dirCreated = this.CheckDir(dir, true);
+            if (destDirExists)
             {
                 if (!isStop)
                 {
@@ -939,7 +939,7 @@ namespace EvneLia
             }
             else
             {
-                if (l_createDir)
+                if (dirCreated)
                 {
                     completedFiles++;
                 }

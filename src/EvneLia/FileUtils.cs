@@ -267,11 +267,11 @@ namespace EvneLia
         /// <summary>
         /// func to set whether user has permission
         /// </summary>
-        /// <param name="fileParh"></param>
+        /// <param name="filePath"></param>
         /// <param name="user"></param>
-        public static bool HasReadWritePermision(string fileParh, string user)
+        public static bool HasReadWritePermision(string filePath, string user)
         {
-            return GetUserPermision(fileParh, user) == WHSSharePermissions.WHSSharePermissions_ReadWrite;
+            return GetUserPermision(filePath, user) == WHSSharePermissions.WHSSharePermissions_ReadWrite;
         }
         public XElement GetFolderElement(DirectoryInfo dir, bool readOnly)
         {
@@ -349,20 +349,20 @@ namespace EvneLia
         /// <summary>
         /// func to return drive info.
         /// </summary>
-        /// <param name="pName"></param>
+        /// <param name="driveName"></param>
         /// <returns></returns>
-        private string[] ReturnDriveInfo(string pName)
+        private string[] ReturnDriveInfo(string driveName)
         {
-            string[] vol_FreeSpace = new string[2];
-            DriveInfo _DriveInfo = new DriveInfo(pName);
+            string[] volFreeSpace = new string[2];
+            DriveInfo driveInfo = new DriveInfo(driveName);
             try
             {
-                if (_DriveInfo != null)
+                if (driveInfo != null)
                 {
-                    vol_FreeSpace[0] = _DriveInfo.VolumeLabel.ToString();
-                    vol_FreeSpace[1] = _DriveInfo.AvailableFreeSpace.ToString();
+                    volFreeSpace[0] = driveInfo.VolumeLabel.ToString();
+                    volFreeSpace[1] = driveInfo.AvailableFreeSpace.ToString();
                 }
-                return vol_FreeSpace;
+                return volFreeSpace;
             }
             catch
             {

@@ -30,10 +30,10 @@ namespace EvneLia
                 using (System.Drawing.Image image = System.Drawing.Image.FromFile(filePath))
                 {
                     // Read the EXIF taken date
-                    int _DateTakenId = int.Parse("9003", System.Globalization.NumberStyles.AllowHexSpecifier);
+                    int dateTakenId = int.Parse("9003", System.Globalization.NumberStyles.AllowHexSpecifier);
                     // GetPropertyItem throws when the image has no date-taken tag; the catch below
                     // then leaves DateTaken null.
-                    System.Drawing.Imaging.PropertyItem prop = image.GetPropertyItem(_DateTakenId);
+                    System.Drawing.Imaging.PropertyItem prop = image.GetPropertyItem(dateTakenId);
                     //EXIF uses the format "YYYY:MM:DD HH:MM:SS" with no time
                     //zone component. Pass these to the DateTime constructor
                     byte[] data = prop.Value;

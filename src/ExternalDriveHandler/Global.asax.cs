@@ -32,17 +32,17 @@ namespace ExternalDriveHandler
             {
                 // Only the browser's first-preferred language is considered; later entries are
                 // never used as fallbacks.
-                string userLanguge =  Context.Request.UserLanguages[0];
+                string userLanguage =  Context.Request.UserLanguages[0];
                 System.Globalization.CultureInfo culture = null;
                 // Prefix matching maps any regional variant, such as "en-GB" or "fr-CA", to the
                 // single supported culture for that language.
-                if(userLanguge.StartsWith("en"))
+                if(userLanguage.StartsWith("en"))
                     culture = new System.Globalization.CultureInfo("en-US");
-                else if(userLanguge.StartsWith("fr"))
+                else if(userLanguage.StartsWith("fr"))
                     culture = new System.Globalization.CultureInfo("fr-FR");
-                else if (userLanguge.StartsWith("es"))
+                else if (userLanguage.StartsWith("es"))
                     culture = new System.Globalization.CultureInfo("es-ES");
-                else if(userLanguge.StartsWith("de"))
+                else if(userLanguage.StartsWith("de"))
                     culture = new System.Globalization.CultureInfo("de-DE");
                 // Any other language leaves the thread's default UI culture in place, so pages
                 // fall back to the default resources.
