@@ -131,9 +131,8 @@ namespace EvneLia
             {
                 dir = dir + @"\";
             }
-            string dirName = dir;
             int lastslash = dir.LastIndexOf(Path.DirectorySeparatorChar);
-            dirName = dir.Substring(lastslash + 1, dir.Length - lastslash - 1);
+            string dirName = dir.Substring(lastslash + 1, dir.Length - lastslash - 1);
             string destDir = dir.Substring(0, lastslash);
             if (destDir.EndsWith(":"))
             {
@@ -213,9 +212,8 @@ namespace EvneLia
             {
                 targetDir = targetDir + @"\";
             }
-            string dirName = targetDir;
             int lastslash = targetDir.LastIndexOf(Path.DirectorySeparatorChar);
-            dirName = targetDir.Substring(lastslash + 1, targetDir.Length - lastslash - 1);
+            string dirName = targetDir.Substring(lastslash + 1, targetDir.Length - lastslash - 1);
             string destDir = targetDir.Substring(0, lastslash);
             if (destDir.EndsWith(":"))
             {
@@ -501,7 +499,6 @@ namespace EvneLia
                 {
                     destDir.CreationTime = srcDir.CreationTime;
                     destDir.LastWriteTime = srcDir.LastWriteTime;
-                    string attr = srcDir.Attributes.ToString();
                     try
                     {
                         destDir.Attributes = srcDir.Attributes;
@@ -725,14 +722,12 @@ namespace EvneLia
                                     }
                                     else
                                     {
-                                        FileNotFoundException destFileNotFoundEx = new FileNotFoundException("FileNotFound", destFilePath);
-                                        throw destFileNotFoundEx;
+                                        throw new FileNotFoundException("FileNotFound", destFilePath);
                                     }
                                 }
                                 else
                                 {
-                                    FileNotFoundException srcFileNotFoundEx = new FileNotFoundException("FileNotFound", filePath);
-                                    throw srcFileNotFoundEx;
+                                    throw new FileNotFoundException("FileNotFound", filePath);
                                 }
                             } while (blockSize > 0 && !IsStop);
                         }
@@ -758,8 +753,7 @@ namespace EvneLia
                 }
                 else
                 {
-                    FileNotFoundException fileNotFoundEx = new FileNotFoundException("FileNotFound", filePath);
-                    throw fileNotFoundEx;
+                    throw new FileNotFoundException("FileNotFound", filePath);
                 }
             }
             catch (Exception ex)
@@ -885,7 +879,7 @@ namespace EvneLia
                         return false;
                     }
                     bool status = this.MoveDir(dPath, newDestDir); // go recursive
-                    success = success ? status : false;
+                    success = success && status;
                 }
                 // get files from the source and move to the dest
                 foreach (string fPath in Directory.GetFiles(sourceDir))

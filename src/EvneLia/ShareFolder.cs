@@ -113,7 +113,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetAllJobsXML(strLanguage).WriteTo(tw);
         }
@@ -125,7 +125,7 @@ namespace EvneLia
             int pageNumber = 1;
             if (context.Request.Params[strPageNum] != null)
             {
-                int.TryParse(context.Request.Params[strPageNum].ToString(), out pageNumber);
+                int.TryParse(context.Request.Params[strPageNum], out pageNumber);
                 if (pageNumber == 0)
                 {
                     pageNumber = 1;
@@ -142,7 +142,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetJobLogs(jobId, pageNumber, strLanguage).WriteTo(tw);
         }
@@ -163,7 +163,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetAllJobsXML(strLanguage).WriteTo(tw);
         }
@@ -181,7 +181,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetAllJobsXML(strLanguage).WriteTo(tw);
         }
@@ -200,7 +200,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetAllJobsXML(strLanguage).WriteTo(tw);
         }
@@ -217,7 +217,7 @@ namespace EvneLia
             string strLanguage = "";
             if (context.Request.Params[strLang] != null)
             {
-                strLanguage = context.Request.Params[strLang].ToString();
+                strLanguage = context.Request.Params[strLang];
             }
             extAccess.GetAllJobsXML(strLanguage).WriteTo(tw);
         }
