@@ -152,7 +152,7 @@ namespace EvneLia
                 }
                 else
                 {
-                    newJob.AddLogMessage("jobQueued");
+                    newJob.AddLogMessage(JobLog.StrJobQueued);
                     newJob.SaveJob();
                     queuedJobs.Enqueue(newJob);
                 }
@@ -331,7 +331,7 @@ namespace EvneLia
                 if (job.Status == JobStatus.NotStarted)
                 {
                     job.Status = JobStatus.Stopped;
-                    job.AddLogMessage("jobStopped");
+                    job.AddLogMessage(JobLog.StrJobStopped);
                     job.SaveJob();
                 }
                 else if (job.Status == JobStatus.InProgress)

@@ -144,7 +144,7 @@ namespace EvneLia
                 {
                     if (log != null)
                     {
-                        log.AddMessage("createDirMsg", new string[] { dirName, destDir });
+                        log.AddMessage(JobLog.StrCreateDirMsg, new string[] { dirName, destDir });
                     }
                     // safe to create the directory                        
                     Directory.CreateDirectory(dir);
@@ -154,7 +154,7 @@ namespace EvneLia
                     // folder already present
                     if (notifyDirExists && (log != null))
                     {
-                        log.AddMessage("dirExistsMsg", new string[] { dirName, destDir });
+                        log.AddMessage(JobLog.StrDirExistsMsg, new string[] { dirName, destDir });
                     }
                 }
             }
@@ -163,7 +163,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("createDirFailDestDriveMsg", new string[] { dirName, destDir });
+                    log.AddErrorMessage(JobLog.StrCreateDirFailDestDriveMsg, new string[] { dirName, destDir });
                 }
                 throw;
             }
@@ -172,7 +172,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("createDirFailpathTooLongMsg", new string[] { dirName, destDir });
+                    log.AddErrorMessage(JobLog.StrCreateDirFailpathTooLongMsg, new string[] { dirName, destDir });
                 }
                 return false;
             }
@@ -181,7 +181,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("createDirFailMsg", new string[] { dirName, destDir });
+                    log.AddErrorMessage(JobLog.StrCreateDirFailMsg, new string[] { dirName, destDir });
                 }
                 return false;
             }
@@ -190,7 +190,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("createDirFailMsg", new string[] { dirName, destDir });
+                    log.AddErrorMessage(JobLog.StrCreateDirFailMsg, new string[] { dirName, destDir });
                 }
                 return false;
             }
@@ -229,7 +229,7 @@ namespace EvneLia
                         {
                             if (log != null)
                             {
-                                log.AddMessage("deleteDirMsg", new string[] { dirName, destDir });
+                                log.AddMessage(JobLog.StrDeleteDirMsg, new string[] { dirName, destDir });
                             }
 
                             DirectoryInfo tmpDir = new DirectoryInfo(targetDir);
@@ -240,7 +240,7 @@ namespace EvneLia
                     else
                     {
                         errorOccured = true;
-                        if (log != null) { log.AddErrorMessage("delDirFailNotEmptyMsg", new string[] { dirName, destDir }); }
+                        if (log != null) { log.AddErrorMessage(JobLog.StrDelDirFailNotEmptyMsg, new string[] { dirName, destDir }); }
                         return false;
                     }
                 }
@@ -249,7 +249,7 @@ namespace EvneLia
                     errorOccured = true;
                     if (log != null)
                     {
-                        log.AddErrorMessage("delDirFailDestDriveMsg", new string[] { dirName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelDirFailDestDriveMsg, new string[] { dirName, destDir });
                     }
                     throw;
                 }
@@ -258,7 +258,7 @@ namespace EvneLia
                     errorOccured = true;
                     if (log != null)
                     {
-                        log.AddErrorMessage("delDirFailMsg", new string[] { dirName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelDirFailMsg, new string[] { dirName, destDir });
                     }
                     return false;
                 }
@@ -268,7 +268,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("delDirFailSrcAvailMsg", new string[] { dirName, destDir });
+                    log.AddErrorMessage(JobLog.StrDelDirFailSrcAvailMsg, new string[] { dirName, destDir });
                 }
                 return false;
             }
@@ -363,7 +363,7 @@ namespace EvneLia
                 // check if source file is available
                 if (File.Exists(filePath))
                 {
-                    if (log != null) { log.AddMessage("delFileMsg", new string[] { fileName, destDir }); }
+                    if (log != null) { log.AddMessage(JobLog.StrDelFileMsg, new string[] { fileName, destDir }); }
                     File.SetAttributes(filePath, FileAttributes.Normal);
                     File.Delete(filePath);
                     System.Threading.Thread.Sleep(100);
@@ -372,7 +372,7 @@ namespace EvneLia
                 {
                     if (log != null)
                     {
-                        log.AddErrorMessage("delFileFailSrcAvailMsg", new string[] { fileName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelFileFailSrcAvailMsg, new string[] { fileName, destDir });
                     }
                     errorOccured = true;
                     return false;
@@ -383,7 +383,7 @@ namespace EvneLia
                 errorOccured = true;
                 if (log != null)
                 {
-                    log.AddErrorMessage("delFileFailSrcDriveAvailMsg", new string[] { fileName, destDir });
+                    log.AddErrorMessage(JobLog.StrDelFileFailSrcDriveAvailMsg, new string[] { fileName, destDir });
                 }
                 throw;
             }
@@ -395,11 +395,11 @@ namespace EvneLia
                     int errCode = Marshal.GetHRForException(ioEx);
                     if (errCode == errAnotherProcess)
                     {
-                        log.AddErrorMessage("delFileFailAccessMsg", new string[] { fileName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelFileFailAccessMsg, new string[] { fileName, destDir });
                     }
                     else
                     {
-                        log.AddErrorMessage("delFileFailMsg", new string[] { fileName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelFileFailMsg, new string[] { fileName, destDir });
                     }
                 }
                 return false;
@@ -412,11 +412,11 @@ namespace EvneLia
                     int errCode = Marshal.GetHRForException(ex);
                     if (errCode == errAccessDenied)
                     {
-                        log.AddErrorMessage("delFileFailAccessDeniedMsg", new string[] { fileName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelFileFailAccessDeniedMsg, new string[] { fileName, destDir });
                     }
                     else
                     {
-                        log.AddErrorMessage("delFileFailMsg", new string[] { fileName, destDir });
+                        log.AddErrorMessage(JobLog.StrDelFileFailMsg, new string[] { fileName, destDir });
                     }
                 }
                 return false;
@@ -541,17 +541,17 @@ namespace EvneLia
                     {
                         if (userPreferences.OverwriteFile)
                         {
-                            if (log != null) { log.AddMessage("fileOverwriteMsg", new string[] { fileName, destDir, dirName }); }
+                            if (log != null) { log.AddMessage(JobLog.StrFileOverwriteMsg, new string[] { fileName, destDir, dirName }); }
                         }
                         else
                         {
-                            if (log != null) { log.AddMessage("fileSkipMsg", new string[] { fileName, destDir }); }
+                            if (log != null) { log.AddMessage(JobLog.StrFileSkipMsg, new string[] { fileName, destDir }); }
                             return true;
                         }
                     }
                     else
                     {
-                        if (log != null) { log.AddMessage("fileCopyMsg", new string[] { fileName, dirName, destDir }); }
+                        if (log != null) { log.AddMessage(JobLog.StrFileCopyMsg, new string[] { fileName, dirName, destDir }); }
                     }
                     // check if source file is available
                     if (File.Exists(filePath))
@@ -567,7 +567,7 @@ namespace EvneLia
                     {
                         if (log != null)
                         {
-                            log.AddErrorMessage("fileCopyFailSrcAvailMsg", new string[] { fileName, dirName, destDir });
+                            log.AddErrorMessage(JobLog.StrFileCopyFailSrcAvailMsg, new string[] { fileName, dirName, destDir });
                         }
                         errorOccured = true;
                         return false;
@@ -578,7 +578,7 @@ namespace EvneLia
                     errorOccured = true;
                     if (log != null)
                     {
-                        log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir });
+                        log.AddErrorMessage(JobLog.StrFileCopyFailDestAvailMsg, new string[] { fileName, dirName, destDir });
                     }
                     throw;
                 }
@@ -587,7 +587,7 @@ namespace EvneLia
                     errorOccured = true;
                     if (log != null)
                     {
-                        log.AddErrorMessage("fileCopyFailpathTooLongMsg", new string[] { fileName, dirName, destDir });
+                        log.AddErrorMessage(JobLog.StrFileCopyFailpathTooLongMsg, new string[] { fileName, dirName, destDir });
                     }
                     return false;
                 }
@@ -603,25 +603,25 @@ namespace EvneLia
                             {
                                 if (Directory.Exists(pathParts[0] + @":\"))
                                 {
-                                    if (log != null) { log.AddErrorMessage("fileCopyFailSrcAvailMsg", new string[] { fileName, dirName, destDir }); }
+                                    if (log != null) { log.AddErrorMessage(JobLog.StrFileCopyFailSrcAvailMsg, new string[] { fileName, dirName, destDir }); }
                                     return false;
                                 }
                                 else
                                 {
-                                    if (log != null) { log.AddErrorMessage("fileCopyFailSrcDriveAvailMsg", new string[] { fileName, dirName, destDir }); }
+                                    if (log != null) { log.AddErrorMessage(JobLog.StrFileCopyFailSrcDriveAvailMsg, new string[] { fileName, dirName, destDir }); }
                                     throw;
                                 }
                             }
                         }
                         else if (string.Equals(fnfEx.FileName, destFilePath, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            if (log != null) { log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir }); }
+                            if (log != null) { log.AddErrorMessage(JobLog.StrFileCopyFailDestAvailMsg, new string[] { fileName, dirName, destDir }); }
                             throw;
                         }
                     }
                     else
                     {
-                        if (log != null) { log.AddErrorMessage("fileCopyFailDestAvailMsg", new string[] { fileName, dirName, destDir }); }
+                        if (log != null) { log.AddErrorMessage(JobLog.StrFileCopyFailDestAvailMsg, new string[] { fileName, dirName, destDir }); }
                         throw;
                     }
                     return false;
@@ -634,21 +634,21 @@ namespace EvneLia
                         int errCode = Marshal.GetHRForException(ioEx);
                         if (errCode == errAnotherProcess)
                         {
-                            log.AddErrorMessage("fileCopyFailAccessMsg", new string[] { fileName, dirName, destDir });
+                            log.AddErrorMessage(JobLog.StrFileCopyFailAccessMsg, new string[] { fileName, dirName, destDir });
                         }
                         else if (errCode == errNotEnoughSpace)
                         {
-                            log.AddErrorMessage("failCopyFailenoughSpaceMsg", new string[] { fileName, dirName, destDir });
+                            log.AddErrorMessage(JobLog.StrFailCopyFailenoughSpaceMsg, new string[] { fileName, dirName, destDir });
                             throw;
                         }
                         else if (errCode == errWrongDisk || errCode == errResNotAvail || errCode == errFindPartFile)
                         {
-                            log.AddErrorMessage("fileCopyFailSrcDriveAvailMsg", new string[] { fileName, dirName, destDir });
+                            log.AddErrorMessage(JobLog.StrFileCopyFailSrcDriveAvailMsg, new string[] { fileName, dirName, destDir });
                             throw;
                         }
                         else
                         {
-                            log.AddErrorMessage("failCopyFailMsg", new string[] { fileName, dirName, destDir });
+                            log.AddErrorMessage(JobLog.StrFailCopyFailMsg, new string[] { fileName, dirName, destDir });
                         }
                     }
                     return false;
@@ -658,7 +658,7 @@ namespace EvneLia
                     errorOccured = true;
                     if (log != null)
                     {
-                        log.AddErrorMessage("failCopyFailMsg", new string[] { fileName, dirName, destDir });
+                        log.AddErrorMessage(JobLog.StrFailCopyFailMsg, new string[] { fileName, dirName, destDir });
                     }
                     return false;
                 }
